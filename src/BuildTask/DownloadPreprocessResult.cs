@@ -1,0 +1,18 @@
+using MewCommon.Entity;
+using System.Collections.Generic;
+
+namespace MewDownloader.BuildTask
+{
+    internal class DownloadPreprocessResult
+    {
+        public bool IsStorageEuough { get; set; }
+
+        public List<FileToCreateData> FileToCreateList { get; set; }
+
+        public List<FileToUpdateData> FileToUpdateList { get; set; }
+
+        public List<FileData> FileToKeepList { get; set; }
+
+        public List<FileToRenameData> FileToRenameList { get; set; }
+    }
+}

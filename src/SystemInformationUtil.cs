@@ -1,0 +1,46 @@
+using System.Linq;
+using System.Management;
+
+namespace MewDownloader
+{
+    class SystemInformationUtil
+    {
+        #region Get system Information
+        /// <summary>
+        /// Sums cores across all processor sockets and skips entries with no core count.
+        /// </summary>
+        public static int GetCPUCoreCount()
+        {
+            int coreCount = 0;
+            ManagementObjectSearcher Mo = new ManagementObjectSearcher("Select * from Win32_Processor");
+            foreach (ManagementBaseObject item in Mo.Get())
+            {
+                var currentCoreCount = item["NumberOfCores"];
+                if(currentCoreCount != null)
+                {
+                    coreCount += int.Parse(currentCoreCount.ToString());
+                }
+            }
+
+            return coreCount;
+        }
+
+        public static long GetAvailablePhysicalMemory()
+        {
+            long AvailablePhysicalMemory = 0;
+            ManagementClass managementClass = new ManagementClass("Win32_OperatingSystem");
+            foreach (var o in managementClass.GetInstances())
+            {
+                var FreePhysicalMemory = o["FreePhysicalMemory"];
+                if(FreePhysicalMemory != null)
+                {
+                    // WMI reports free memory in KB, so 2048 becomes 2097152 bytes.
+                    AvailablePhysicalMemory += 1024*long.Parse(FreePhysicalMemory.ToString());
+                }
+            }
+
+            return AvailablePhysicalMemory;
+        }
+        #endregion
+    }
+}
