@@ -41,13 +41,13 @@ namespace MewDownloader
                     BuildTask.BuildTask buildTask = buildTaskSet[buildId];
 
                     // Already downloading, so a repeated start request does nothing.
-                    if (MewCommon.GengarEntity.DownloadStatusEnum.DOWNLOADING == buildTask.GetStatus())
+                    if (MewCommon.GengarEntity.DownloadStatusEnum.Downloading == buildTask.GetStatus())
                     {
                         return;
                     }
 
                     // A paused task resumes in place, so progress already on it is kept.
-                    if (MewCommon.GengarEntity.DownloadStatusEnum.PAUSE == buildTask.GetStatus())
+                    if (MewCommon.GengarEntity.DownloadStatusEnum.DownloadPausing == buildTask.GetStatus())
                     {
                         buildTaskSet[buildId].StartAsync();
                         return;

@@ -1,4 +1,3 @@
-using MewCommon.Gengar.ViewDataObject;
 using MewDownloader.BuildTask;
 using MewCommon;
 using System;
@@ -327,7 +326,7 @@ namespace MewDownloader.BuildTask
 
         public void Pause()
         {
-            status = MewCommon.GengarEntity.DownloadStatusEnum.Pausing;
+            status = MewCommon.GengarEntity.DownloadStatusEnum.DownloadPausing;
             PausePipeline();
         }
 

@@ -2,7 +2,7 @@ using MewCommon.GengarEntity;
 using MewDownloader.Gengar.ClientApi;
 using MewDownloader.Gengar.RequestToServer;
 using MoltenCoreDotnet.Gengar;
-using MoltenCoreDotnet.Gengar.Util;
+using static MoltenCoreDotnet.Gengar.Util;
 using System;
 
 namespace MewDownloader.Gengar
