@@ -23,7 +23,7 @@ namespace MewDownloader
         static string GetCacheFilePath(string localAppRoot, string postfix)
         {
             localAppRoot = new DirectoryInfo(localAppRoot).FullName;
-            return $"{localAppRoot.TrimEnd(new[] { '\\', ' ' })}{postfix}";
+            return $"{localAppRoot.TrimEnd(new[] { '\\', ' ', Path.DirectorySeparatorChar })}{postfix}";
         }
         #endregion
         #region IsExistsDownloadingFileSignatureCacheFile、LoadFileSignatureCacheFile、SaveFileSignatureCacheFile、SaveDownloadingFileSignatureCacheFile

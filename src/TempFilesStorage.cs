@@ -22,7 +22,7 @@ namespace MewDownloader
         static string GetTempFileDir(string localAppRoot)
         {
             localAppRoot = new DirectoryInfo(localAppRoot).FullName;
-            return $"{localAppRoot.TrimEnd(new[] { '\\', ' ' })}{tempFileDirPostfix}";
+            return $"{localAppRoot.TrimEnd(new[] { '\\', ' ', Path.DirectorySeparatorChar })}{tempFileDirPostfix}";
         }
         static string GetFilesToCopyPath(string localAppRoot)
         {

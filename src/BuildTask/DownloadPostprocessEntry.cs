@@ -49,7 +49,9 @@ namespace MewDownloader.BuildTask
 
             foreach (KeyValuePair<string, FileSignature> pair in targetAbsolutePathToSizeMap)
             {
-                if (!localAppAbsolutePathToSizeMap.ContainsKey(pair.Key) || localAppAbsolutePathToSizeMap[pair.Key] != pair.Value.Size)
+                // Cache keys join Dir in its Windows form, which FullName has in this system's.
+                string path = pair.Key.Replace('\\', Path.DirectorySeparatorChar);
+                if (!localAppAbsolutePathToSizeMap.ContainsKey(path) || localAppAbsolutePathToSizeMap[path] != pair.Value.Size)
                 {
 
                     Console.WriteLine("[AfterDownload.FastCheck.Error] {0} not pass the fast check", localAppRoot);

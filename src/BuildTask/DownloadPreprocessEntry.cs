@@ -22,6 +22,10 @@ namespace MewDownloader.BuildTask
             //收集目标文件信息
             TargetFilesInformationCollector filesInformationCollector = new TargetFilesInformationCollector(buildId, localAppRoot, depotIds);
             filesInformationCollector.Do();
+            if (null != filesInformationCollector.GetException())
+            {
+                throw filesInformationCollector.GetException();
+            }
             Dictionary<string, FileData> relativePathToTargetFileDataMap = filesInformationCollector.GetRelativePathToTargetFileDataMap();
 
             //收集当前已有本地应用作为参照的文件信息

@@ -65,7 +65,7 @@ namespace MewDownloader.BuildTask
                     }
                     else
                     {
-                        locFileData.Dir = fileInfos[i].DirectoryName.Substring(localAppRoot.Length) + "\\";
+                        locFileData.Dir = fileInfos[i].DirectoryName.Substring(localAppRoot.Length).Replace(Path.DirectorySeparatorChar, '\\') + "\\";
                     }
                     totalSize += locFileData.Size;
                     localFileDataList.Add(locFileData);

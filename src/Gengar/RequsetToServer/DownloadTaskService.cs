@@ -12,7 +12,7 @@ namespace MewDownloader.Gengar.RequsetToServer
 
         public static void Update(DownloadTask entity, EntityHandler<DownloadTask> callback = null)
         {
-            Gengar.Instance.GengarClient.Connection.Update(entityUrl, entity.EntityId, entity, callback);
+            Gengar.Instance.GengarClient?.Connection.Update(entityUrl, entity.EntityId, entity, callback);
         }
     }
 }
