@@ -25,9 +25,9 @@ namespace MewDownloader.Tests
             TestApi.WaitUntil(() => null != TestApi.Host);
             string pipeName = "mewtest_" + Guid.NewGuid().ToString("N");
             var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-            var init = Task.Run(() => Gengar.Gengar.Instance.Init(pipeName));
-            pipe.WaitForConnection();
-            init.Wait();
+            var accepted = pipe.WaitForConnectionAsync();
+            Gengar.Gengar.Instance.Init(pipeName);
+            Assert.True(accepted.Wait(10000), "no connection");
             launcher = Listen(pipe);
         }
 
@@ -137,8 +137,9 @@ namespace MewDownloader.Tests
             string pipeName = "mewtest_" + Guid.NewGuid().ToString("N");
             var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             int identities = received.Count(m => "/identity" == m.Api);
+            var accepted = pipe.WaitForConnectionAsync();
             var helper = StartupTests.StartHelper(TestApi.Host, pipeName, "dev");
-            pipe.WaitForConnection();
+            Assert.True(accepted.Wait(20000), "no connection");
             var connection = Listen(pipe);
             // The helper sends its identity once it listens for the pipe's end.
             TestApi.WaitUntil(() => received.Count(m => "/identity" == m.Api) > identities);

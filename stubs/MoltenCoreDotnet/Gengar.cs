@@ -132,7 +132,7 @@ namespace MoltenCoreDotnet.Gengar
                         OnMessage(JsonConvert.DeserializeObject<Message>(line));
                     }
                 }
-                catch (IOException)
+                catch (Exception e) when (e is IOException || e is ObjectDisposedException)
                 {
                 }
                 Disconnected?.Invoke();
