@@ -91,6 +91,10 @@ namespace MewDownloader.Tests
         {
             string folder = TestApi.NewFolder();
             Request(MethodEnum.POST, "/download-task", new DownloadTask { EntityId = "2", TargetDir = folder + "\\" });
+            // A repeated start of a running build does nothing.
+            var running = MultiDownloader.Instance.GetBuildTaskByBuildId("2");
+            Request(MethodEnum.POST, "/download-task", new DownloadTask { EntityId = "2", TargetDir = folder + "\\" });
+            Assert.Same(running, MultiDownloader.Instance.GetBuildTaskByBuildId("2"));
             Assert.Equal(DownloadStatusEnum.DownloadPausing,
                 Request(MethodEnum.PUT, "/download-task/2", new DownloadTask { Status = DownloadStatusEnum.DownloadPausing }).Status);
             System.Threading.Thread.Sleep(2000);
