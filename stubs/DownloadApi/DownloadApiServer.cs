@@ -62,11 +62,6 @@ namespace DownloadApi
             });
         }
 
-        public void Stop()
-        {
-            listener.Close();
-        }
-
         void Answer(HttpListenerContext context)
         {
             byte[] body = null;
