@@ -123,12 +123,11 @@ namespace MewDownloader.BuildTask
                     }
                 }
             }
-            // Interlocked because verify callbacks can run concurrently; the comparison that
-            // follows reads finishedSize without locking, so more than one callback can see it
-            // reach totalSize and raise the finish event.
-            Interlocked.Add(ref finishedSize, blockVerifyData.BlockTask.Size);
+            // Interlocked because verify callbacks can run concurrently; only the callback whose
+            // add reaches totalSize raises the finish event.
+            var newFinishedSize = Interlocked.Add(ref finishedSize, blockVerifyData.BlockTask.Size);
             finishedBlockTaskLogger.Add(blockVerifyData.BlockTask);
-            if (finishedSize >= totalSize)
+            if (newFinishedSize >= totalSize && newFinishedSize - blockVerifyData.BlockTask.Size < totalSize)
             {
                 isAllFinish = true;
                 allFinishSubject.OnNext(true);

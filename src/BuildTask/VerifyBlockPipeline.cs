@@ -107,8 +107,8 @@ namespace MewDownloader.BuildTask
         protected override void OnBlockTaskError(BlockTaskError error)
         {
             notPassVerifyBlockTaskSubject.OnNext(error.BlockTask);
-            System.Threading.Interlocked.Add(ref finishedSize, error.BlockTask.Size);
-            if (finishedSize >= totalSize)
+            var newFinishedSize = System.Threading.Interlocked.Add(ref finishedSize, error.BlockTask.Size);
+            if (newFinishedSize >= totalSize && newFinishedSize - error.BlockTask.Size < totalSize)
             {
                 isAllFinish = true;
                 allFinishSubject.OnNext(true);
