@@ -97,9 +97,9 @@ namespace MewDownloader
         {
             lock (buildTaskSetLocker)
             {
-                // Unlike pause and remove, an unknown buildId is not ignored here; the dictionary
-                // indexer throws KeyNotFoundException.
-                return buildTaskSet[buildId];
+                // An unknown buildId gives null.
+                buildTaskSet.TryGetValue(buildId, out var buildTask);
+                return buildTask;
             }
         }
 

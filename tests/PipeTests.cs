@@ -83,7 +83,7 @@ namespace MewDownloader.Tests
             Assert.Contains(received, m => "/download-task/1" == m.Api && m.Body.Contains("\"Stage\":\"DownloadAndVerify\""));
 
             Assert.Equal("1", Request(MethodEnum.DELETE, "/download-task/1").EntityId);
-            Assert.Equal(500, Request(launcher, MethodEnum.GET, "/download-task/1").Error.Code);
+            Assert.Equal(404, Request(launcher, MethodEnum.GET, "/download-task/1").Error.Code);
         }
 
         [Fact]
@@ -129,7 +129,9 @@ namespace MewDownloader.Tests
             Assert.Equal(400, Request(launcher, MethodEnum.PUT, "/download-task/1", "").Error.Code);
             Assert.Equal(400, Request(launcher, MethodEnum.POST, "/download-task", "{\"Entity\":{\"EntityId\":\"\",\"TargetDir\":\"\"}}").Error.Code);
             Assert.Equal(404, Request(launcher, MethodEnum.DELETE, "/download-task").Error.Code);
-            Assert.Equal(500, Request(launcher, MethodEnum.GET, "/download-task/999").Error.Code);
+            var unknownId = Request(launcher, MethodEnum.GET, "/download-task/999").Error;
+            Assert.Equal("404 entity id not found", unknownId.Code + " " + unknownId.Text);
+            Assert.Equal(404, Request(launcher, MethodEnum.DELETE, "/download-task/999").Error.Code);
             Assert.Equal(0, Request(launcher, MethodEnum.PUT, "/app/8", "{\"Entity\":{\"Status\":\"EXIT\"}}").Error.Code);
         }
 
