@@ -25,6 +25,7 @@ namespace Launcher
                 RedirectStandardInput = true
             };
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+            startInfo.EnvironmentVariables["MONO_THREADS_PER_CPU"] = "100";
             var helper = Process.Start(startInfo);
             helper.EnableRaisingEvents = true;
             helper.Exited += (sender, e) =>
