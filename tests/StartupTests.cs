@@ -38,12 +38,12 @@ namespace MewDownloader.Tests
             }
         }
 
-        static string RunUntilLogged(string line, params string[] args)
+        static string RunUntilLogged(string[] lines, params string[] args)
         {
             var helper = StartHelper(args);
             try
             {
-                TestApi.WaitUntil(() => ReadLog("mew-downloader.log.txt").Contains(line));
+                TestApi.WaitUntil(() => Array.TrueForAll(lines, ReadLog("mew-downloader.log.txt").Contains));
                 return ReadLog("mew-downloader.log.txt");
             }
             finally
@@ -58,7 +58,7 @@ namespace MewDownloader.Tests
         {
             string folder = TestApi.NewFolder();
             int cores = SystemInformationUtil.GetCPUCoreCount();
-            string log = RunUntilLogged("finish build task", TestApi.Host, "", "dev", "1", folder, "-");
+            string log = RunUntilLogged(new[] { "finish build task", "[NetworkRate.Info] Build 1 network rate" }, TestApi.Host, "", "dev", "1", folder, "-");
             foreach (var line in new[] { "AssemblyVersion", "New ServicePointManager.DefaultConnectionLimit is 10.", "SetMewApiHost: " + TestApi.Host,
                 "CPUCoreCount is [" + cores + "], VerifyExecuterPool normal capacity is [" + 2 * cores + "]",
                 "GetCPUCoreCount " + cores + ", AvailablePhysicalMemory ", "Disk model: ", "SetPriorSource: SPECIFIED", "[NetworkRate.Info] Build 1 network rate" })
@@ -67,7 +67,7 @@ namespace MewDownloader.Tests
             }
             Assert.Equal(TestApi.Tree("1", true), TestApi.Tree(folder));
 
-            log = RunUntilLogged("There is no input environment key.");
+            log = RunUntilLogged(new[] { "There is no input environment key." });
             Assert.Contains("There is no input mew api host.", log);
             Assert.Contains("There is no input pipe name.", log);
             Assert.Contains("SetPriorSource: SPECIFIED", ReadLog("mew-downloader.log.backup.txt"));
