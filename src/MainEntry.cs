@@ -188,9 +188,8 @@ namespace MewDownloader
         }
         private static void CmdDownload(string[] args)
         {
-            // Needs more than five arguments, that is at least six, even though only indexes 3 and
-            // 4 are read.
-            if (5 < args.Length)
+            // Needs the five arguments, up to the local app folder at index 4.
+            if (4 < args.Length)
             {
 
                 var buildId = args[3];

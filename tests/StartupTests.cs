@@ -58,7 +58,7 @@ namespace MewDownloader.Tests
         {
             string folder = TestApi.NewFolder();
             int cores = SystemInformationUtil.GetCPUCoreCount();
-            string log = RunUntilLogged(new[] { "finish build task", "[NetworkRate.Info] Build 1 network rate" }, TestApi.Host, "", "dev", "1", folder, "-");
+            string log = RunUntilLogged(new[] { "finish build task", "[NetworkRate.Info] Build 1 network rate" }, TestApi.Host, "", "dev", "1", folder);
             foreach (var line in new[] { "AssemblyVersion", "New ServicePointManager.DefaultConnectionLimit is 10.", "SetMewApiHost: " + TestApi.Host,
                 "CPUCoreCount is [" + cores + "], VerifyExecuterPool normal capacity is [" + 2 * cores + "]",
                 "GetCPUCoreCount " + cores + ", AvailablePhysicalMemory ", "Disk model: ", "SetPriorSource: SPECIFIED", "[NetworkRate.Info] Build 1 network rate" })
