@@ -132,6 +132,7 @@ namespace MewDownloader.Tests
             var unknownId = Request(launcher, MethodEnum.GET, "/download-task/999").Error;
             Assert.Equal("404 entity id not found", unknownId.Code + " " + unknownId.Text);
             Assert.Equal(404, Request(launcher, MethodEnum.DELETE, "/download-task/999").Error.Code);
+            Assert.Equal(404, Request(launcher, MethodEnum.PUT, "/download-task/999", "{\"Entity\":{\"Status\":\"DownloadPausing\"}}").Error.Code);
             Assert.Equal(0, Request(launcher, MethodEnum.PUT, "/app/8", "{\"Entity\":{\"Status\":\"EXIT\"}}").Error.Code);
         }
 

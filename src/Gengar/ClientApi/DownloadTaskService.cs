@@ -73,9 +73,13 @@ namespace MewDownloader.Gengar.ClientApi
                 MultiDownloader.Instance.StartOneBuild(task.EntityId, task.TargetDir, null);
             }
             
-            // Unlike GetOne and Delete, there is no 404 check here, so the lookup result is used
-            // directly.
-            task = MultiDownloader.Instance.GetBuildTaskByBuildId(task.EntityId).ToGengarDownloadTask();
+            // Like GetOne and Delete, an id that no task has gets 404.
+            var buildTask = MultiDownloader.Instance.GetBuildTaskByBuildId(task.EntityId);
+            if (buildTask == null)
+            {
+                return new Message(new Error(404, "entity id not found"), "");
+            }
+            task = buildTask.ToGengarDownloadTask();
             return new Message(Error.Zero(), JsonConvert.SerializeObject(new SingleEntity<DownloadTask>(task)));
         }
 
