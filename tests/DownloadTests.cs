@@ -39,6 +39,19 @@ namespace MewDownloader.Tests
         }
 
         [Fact]
+        public void AFailedReadGivesItsDiskSlotBack()
+        {
+            string folder = TestApi.NewFolder();
+            File.WriteAllText(Path.Combine(folder, "a.txt"), "abc");
+            var diskIO = new DiskIO();
+            Assert.ThrowsAny<IOException>(() => diskIO.Read(Path.Combine(folder, "missing.txt"), 0, 3));
+
+            var read = System.Threading.Tasks.Task.Run(() => diskIO.Read(Path.Combine(folder, "a.txt"), 0, 3));
+            Assert.True(read.Wait(10000), "the disk slot was not given back");
+            Assert.Equal("abc", System.Text.Encoding.ASCII.GetString(read.Result));
+        }
+
+        [Fact]
         public void UnknownBuildFailsAndLeavesTheFolderAsItWas()
         {
             string folder = TestApi.NewFolder();

@@ -15,20 +15,26 @@ namespace MewDownloader.BuildTask
         Dictionary<string, WriteFileStreamItem> writeFileStreamMap = new Dictionary<string, WriteFileStreamItem>();
         /// <summary>
         /// The return value of Read is ignored, so a short read leaves the buffer's tail zeroed
-        /// instead of shortening it.
+        /// instead of shortening it. A failed open or read still closes the stream and gives the
+        /// slot back before the error goes on to the caller.
         /// </summary>
         public byte[] Read(string filePath, long fileOffset, int readLength)
         {
             DiskExecuterPool.Get();
+            try
+            {
+                using var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, readLength);
+                fileStream.Seek(fileOffset, SeekOrigin.Begin);
+                var readBuffer = new byte[readLength];
+                fileStream.Read(readBuffer, 0, readLength);
 
-            var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, readLength);
-            fileStream.Seek(fileOffset, SeekOrigin.Begin);
-            var readBuffer = new byte[readLength];
-            fileStream.Read(readBuffer, 0, readLength);
-
-            fileStream.Close();
-            DiskExecuterPool.Release();
-            return readBuffer;
+                fileStream.Close();
+                return readBuffer;
+            }
+            finally
+            {
+                DiskExecuterPool.Release();
+            }
         }
 
         public Exception Write(string filePath, long fileSize, long fileOffset, byte[] buffer)
