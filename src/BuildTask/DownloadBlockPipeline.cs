@@ -50,7 +50,7 @@ namespace MewDownloader.BuildTask {
     void HandleDownloadQueue() {
       Task.Run(() => {
         while (isRunning
-          && waitingDownloadBlockQueue.Count != 0) {
+          && !IsWaitingDownloadBlockQueueEmpty()) {
           BlockTask blockTask;
           if (!waitingDownloadBlockQueue.TryDequeue(out blockTask)) {
             return;
@@ -75,19 +75,28 @@ namespace MewDownloader.BuildTask {
 
     /// <summary>
     /// The emptiness check comes before the enqueue: only when the download loop has likely ended
-    /// is a new one started, so an active loop is not doubled.
+    /// is a new one started, so an active loop is not doubled. The check and the enqueue hold the
+    /// lock that the loop's own emptiness check takes, so the loop can't end between them.
     /// </summary>
     protected override void OnBlockTaskError(BlockTaskError error) {
       bool isQueueEmpty = false;
-      if (waitingDownloadBlockQueue.Count == 0) {
-        isQueueEmpty = true;
-      }
       BlockTask blockTask = error.BlockTask;
       // Raising the count makes the next attempt use the next URL.
       blockTask.RetryCount++;
-      waitingDownloadBlockQueue.Enqueue(blockTask);
+      lock (waitingDownloadBlockQueueLocker) {
+        if (waitingDownloadBlockQueue.Count == 0) {
+          isQueueEmpty = true;
+        }
+        waitingDownloadBlockQueue.Enqueue(blockTask);
+      }
       if (isQueueEmpty) {
         HandleDownloadQueue();
+      }
+    }
+
+    bool IsWaitingDownloadBlockQueueEmpty() {
+      lock (waitingDownloadBlockQueueLocker) {
+        return waitingDownloadBlockQueue.Count == 0;
       }
     }
 
@@ -232,5 +241,6 @@ namespace MewDownloader.BuildTask {
     Dictionary<string, BlockTask> waitingDownloadBlockMap = new Dictionary<string, BlockTask>();
     ConcurrentQueue<BlockTask> waitingDownloadBlockQueue = new ConcurrentQueue<BlockTask>();
     ConcurrentQueue<SizeItem> recentDownloadedSizeItemQueue = new ConcurrentQueue<SizeItem>();
+    readonly object waitingDownloadBlockQueueLocker = new object();
   }
 }
