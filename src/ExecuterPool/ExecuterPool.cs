@@ -33,11 +33,15 @@ namespace MewDownloader.ExecuterPool
         public int CurrentUsage()
         {
             // Applies queued releases before reporting usage, so the returned value reflects them.
-            while (releaseQueue.Count != 0)
+            // Holds getLock as Get does, so it waits while a Get waits for units.
+            lock (getLock)
             {
-                ReallyRelease(releaseQueue.Take());
+                while (releaseQueue.Count != 0)
+                {
+                    ReallyRelease(releaseQueue.Take());
+                }
+                return currentUsage;
             }
-            return currentUsage;
         }
 
         public void Release(int number = 1)
