@@ -25,8 +25,8 @@ namespace MewDownloader
             var allDrives = DriveInfo.GetDrives();
             foreach (var drive in allDrives)
             {
-                // Exact string match of the path root, such as "D:\", against the drive name.
-                if (rootPath == drive.Name)
+                // The path root, such as "D:\" or "d:\", against the drive name, in any case.
+                if (string.Equals(rootPath, drive.Name, StringComparison.OrdinalIgnoreCase))
                 {
                     Console.WriteLine("[DiskUtil.DiskStorageCheck] Disk {0} AvailableFreeSpace: {1}, sizeIncrement: {2}, DiskExtraStorageSize:{3}", drive.Name, drive.AvailableFreeSpace, sizeIncrement, DiskExtraStorageSize);
 
