@@ -28,6 +28,8 @@ namespace MewDownloader.BuildTask
 
         DiskIO diskIO = new DiskIO();
 
+        readonly object pipelineFinishLocker = new object();
+
         CancellationTokenSource pipelineCancellationTokenSource = new CancellationTokenSource();
 
         DownloadPreprocessResult downloadPreprocessResult;
@@ -170,13 +172,17 @@ namespace MewDownloader.BuildTask
 
         /// <summary>
         /// Called from each pipeline's finish event, possibly on different threads; postprocess
-        /// runs only once all three report finished.
+        /// runs only once all three report finished, and once, since the lock lets one caller in
+        /// at a time and postprocess moves the status on from Downloading.
         /// </summary>
         void OnOnePipelineFinish()
         {
-            if (IsAllPipelineFinished())
+            lock (pipelineFinishLocker)
             {
-                DownloadPostprocess();
+                if (DownloadStatusEnum.Downloading == status && IsAllPipelineFinished())
+                {
+                    DownloadPostprocess();
+                }
             }
         }
 
