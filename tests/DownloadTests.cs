@@ -39,6 +39,20 @@ namespace MewDownloader.Tests
         }
 
         [Fact]
+        public void AnOldBlockChangedInPlaceFailsVerificationAndIsFetchedOnTheRestart()
+        {
+            string folder = TestApi.NewFolder();
+            Assert.Equal(DownloadStatusEnum.Success, Download("1", folder + "\\"));
+            string big = Path.Combine(folder, "big.bin");
+            var bytes = File.ReadAllBytes(big);
+            bytes[100] ^= 0xFF;
+            File.WriteAllBytes(big, bytes);
+
+            Assert.Equal(DownloadStatusEnum.Success, Download("2", folder + "\\"));
+            Assert.Equal(TestApi.Tree("2", true), TestApi.Tree(folder));
+        }
+
+        [Fact]
         public void AFailedReadGivesItsDiskSlotBack()
         {
             string folder = TestApi.NewFolder();

@@ -243,17 +243,22 @@ namespace MewDownloader.BuildTask
 
         /// <summary>
         /// Blanks the cached signature of every failed block so that block no longer matches on the
-        /// next comparison. Assumes each file path is present in the cache map.
+        /// next comparison. The cache map holds each file under its installed path: a block bound
+        /// for the downloading folder is looked up under the app folder, and a block of a renamed
+        /// file under the name it was given.
         /// </summary>
         void UpdateFileSignatureCache()
         {
             var signatureMap = CacheFilesStorage.LoadFileSignatureCacheFile(localAppRoot);
+            var filesToRename = TempFilesStorage.LoadFilesToRename(localAppRoot);
             foreach (var blockTask in oldBlockVerifyErrorSet)
             {
                 foreach (var belongTo in blockTask.BelongToFiles)
                 {
                     int blockOrderNumber = Util.CalcBlockOrderNumberByFileOffset(belongTo.FileOffset);
-                    signatureMap[belongTo.FilePath].BlockSignatureArray[blockOrderNumber] = new BlockSignature();
+                    string filePath = belongTo.FilePath.Replace(DirectoryUtil.GetDownloadingDirectory(localAppRoot), localAppRoot);
+                    filePath = filesToRename.ContainsKey(filePath) ? filesToRename[filePath] : filePath;
+                    signatureMap[filePath].BlockSignatureArray[blockOrderNumber] = new BlockSignature();
                 }
             }
             oldBlockVerifyErrorSet = new ConcurrentBag<BlockTask>();
