@@ -66,6 +66,17 @@ namespace MewDownloader.Tests
         }
 
         [Fact]
+        public void ADownloadedBlockThatCanNotBeWrittenPausesTheTask()
+        {
+            string folder = TestApi.NewFolder();
+            Directory.CreateDirectory(folder + "_downloading/a.txt");
+            MultiDownloader.Instance.StartOneBuild("1", folder + "\\");
+            var task = MultiDownloader.Instance.GetBuildTaskByBuildId("1");
+            TestApi.WaitUntil(() => DownloadStatusEnum.DownloadPausing == task.GetStatus());
+            MultiDownloader.Instance.RemoveOneBuild("1");
+        }
+
+        [Fact]
         public void UnknownBuildFailsAndLeavesTheFolderAsItWas()
         {
             string folder = TestApi.NewFolder();

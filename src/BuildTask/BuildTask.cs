@@ -142,6 +142,12 @@ namespace MewDownloader.BuildTask
 
                OnOnePipelineFinish();
            });
+            downloadBlockPipeline.ObserWriteBlockTaskErrorSubject().Subscribe((blockTaskError) =>
+            {
+                Console.WriteLine("[BuildTask.NewDownloadBlockPipeline.Error] build {0} write block [{1}] error",
+                    buildId, blockTaskError.BlockTask.EntityId);
+                HandleFileIOError();
+            });
 
             verifyAndWriteBlockPipeline.ObserAllFinishSubject().Subscribe((isAllFinish) =>
             {
