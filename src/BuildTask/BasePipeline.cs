@@ -38,9 +38,8 @@ namespace MewDownloader.BuildTask
         protected abstract void OnBlockTaskError(BlockTaskError error);
 
         /// <summary>
-        /// Replaces the queue and the finish subject, so observers must subscribe after this call;
-        /// subscriptions made earlier stay on the discarded subject. The write-error subject is
-        /// kept.
+        /// Replaces the queue, the finish subject and the write-error subject, so observers must
+        /// subscribe after this call; subscriptions made earlier stay on the discarded subjects.
         /// </summary>
         public void InitContext(string localAppRoot, string pipelineName,
             DiskIO inDiskIO, bool inIsNeedWriteBlock)
@@ -55,6 +54,7 @@ namespace MewDownloader.BuildTask
 
             waitingVerifyBlockQueue = new WaitingVerifyBlockQueue();
             allFinishSubject = new Subject<bool>();
+            writeBlockTaskErrorSubject = new Subject<BlockTaskError>();
 
             finishedBlockTaskLogger = new FinishedBlockTaskLogger(localAppRoot, pipelineName);
         }
