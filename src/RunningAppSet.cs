@@ -2,6 +2,7 @@ using MewCommon.GengarEntity;
 using MewDownloader.ExecuterPool;
 using System.Collections.Concurrent;
 using System.IO;
+using System.Runtime.CompilerServices;
 
 namespace MewDownloader
 {
@@ -13,6 +14,9 @@ namespace MewDownloader
     {
         static ConcurrentDictionary<string, App> idToAppMap = new  ConcurrentDictionary<string, App>();
         static ConcurrentDictionary<string, App> localAppDirToAppMap = new  ConcurrentDictionary<string,App>();
+        // Add and remove run one at a time, so a removal that empties the map can't lift the limit
+        // that an addition has just set.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void AddRunningApp(App app)
         {
             idToAppMap[app.EntityId] = app;
@@ -23,6 +27,7 @@ namespace MewDownloader
             VerifyExecuterPool.SetSpeedLimitMode();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void RemoveRunningApp(string appId)
         {
             App app;
