@@ -84,7 +84,7 @@ namespace MewDownloader.BuildTask
 
             BlockData[] blockDataArray = new BlockData[blockCount];
 
-            var fs = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1048576);
+            using var fs = new FileStream(fileInfo.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1048576);
 
             int readCount = 1048576;
             var readBuffer = new byte[readCount];
