@@ -85,7 +85,11 @@ namespace MewDownloader.BuildTask
                     {
                         fileData.AppDirAbsolutePath = localAppRoot + fileData.Dir + fileData.Base;
                         // When several depots contain the same relative path, the depot processed
-                        // last wins in both maps.
+                        // last wins in both maps and in the total size.
+                        if (relativePathToTargetFileDataMap.TryGetValue(fileData.Dir + fileData.Base, out FileData replaced))
+                        {
+                            targetTotalSize -= replaced.Size;
+                        }
                         relativePathToTargetFileDataMap[fileData.Dir + fileData.Base] = fileData;
                         targetTotalSize += fileData.Size;
                         absolutePathToFileSignatureMap[fileData.AppDirAbsolutePath] = FileData.ToFileSignature(fileData);
