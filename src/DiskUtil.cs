@@ -51,8 +51,9 @@ namespace MewDownloader
         #region PrintDiskModel
         public static void PrintDiskModel()
         {
-            var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
-            foreach (var wmi_HD in searcher.Get())
+            using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
+            using var disks = searcher.Get();
+            foreach (var wmi_HD in disks)
             {
                 var diskModel = wmi_HD["Model"];
                 var interfaceType = wmi_HD["InterfaceType"];

@@ -12,8 +12,9 @@ namespace MewDownloader
         public static int GetCPUCoreCount()
         {
             int coreCount = 0;
-            ManagementObjectSearcher Mo = new ManagementObjectSearcher("Select * from Win32_Processor");
-            foreach (ManagementBaseObject item in Mo.Get())
+            using ManagementObjectSearcher Mo = new ManagementObjectSearcher("Select * from Win32_Processor");
+            using var items = Mo.Get();
+            foreach (ManagementBaseObject item in items)
             {
                 var currentCoreCount = item["NumberOfCores"];
                 if(currentCoreCount != null)
@@ -28,8 +29,9 @@ namespace MewDownloader
         public static long GetAvailablePhysicalMemory()
         {
             long AvailablePhysicalMemory = 0;
-            ManagementClass managementClass = new ManagementClass("Win32_OperatingSystem");
-            foreach (var o in managementClass.GetInstances())
+            using ManagementClass managementClass = new ManagementClass("Win32_OperatingSystem");
+            using var instances = managementClass.GetInstances();
+            foreach (var o in instances)
             {
                 var FreePhysicalMemory = o["FreePhysicalMemory"];
                 if(FreePhysicalMemory != null)

@@ -28,9 +28,9 @@ namespace System.Management
         /// Win32_Processor: one a socket. Win32_OperatingSystem: free memory in KB.
         /// Win32_DiskDrive: one a block device that has a device behind it.
         /// </summary>
-        internal static List<ManagementBaseObject> Query(string className)
+        internal static ManagementObjectCollection Query(string className)
         {
-            var result = new List<ManagementBaseObject>();
+            var result = new ManagementObjectCollection();
             switch (className.ToLowerInvariant())
             {
                 case "win32_processor":
@@ -72,7 +72,17 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    /// <summary>
+    /// The answers of a query. Nothing is held open here, so Dispose has nothing to release.
+    /// </summary>
+    public class ManagementObjectCollection : List<ManagementBaseObject>, IDisposable
+    {
+        public void Dispose()
+        {
+        }
+    }
+
+    public class ManagementObjectSearcher : IDisposable
     {
         readonly string className;
 
@@ -84,13 +94,17 @@ namespace System.Management
             className = queryString.Trim().Split(' ').Last();
         }
 
-        public List<ManagementBaseObject> Get()
+        public ManagementObjectCollection Get()
         {
             return ManagementBaseObject.Query(className);
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementClass
+    public class ManagementClass : IDisposable
     {
         readonly string className;
 
@@ -99,9 +113,13 @@ namespace System.Management
             className = path;
         }
 
-        public List<ManagementBaseObject> GetInstances()
+        public ManagementObjectCollection GetInstances()
         {
             return ManagementBaseObject.Query(className);
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
