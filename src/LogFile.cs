@@ -60,9 +60,9 @@ namespace MewDownloader
             else
             {
                 string logFile = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "//" + filename;
-                // OpenOrCreate does not truncate, so a shorter new log leaves old bytes at the end
-                // of the file.
-                file = File.Open(logFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                // Append: a log that could not be moved to the backup is kept whole, with the new
+                // log after it.
+                file = File.Open(logFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                 fileWriter = new StreamWriter(file);
                 fileWriter.AutoFlush = true;
                 Console.SetOut(new AddTimePrefixPipe(fileWriter));              
