@@ -257,12 +257,13 @@ namespace MewDownloader.BuildTask
         {
             var signatureMap = CacheFilesStorage.LoadFileSignatureCacheFile(localAppRoot);
             var filesToRename = TempFilesStorage.LoadFilesToRename(localAppRoot);
+            string downloadingDirectory = DirectoryUtil.GetDownloadingDirectory(localAppRoot);
             foreach (var blockTask in oldBlockVerifyErrorSet)
             {
                 foreach (var belongTo in blockTask.BelongToFiles)
                 {
                     int blockOrderNumber = Util.CalcBlockOrderNumberByFileOffset(belongTo.FileOffset);
-                    string filePath = belongTo.FilePath.Replace(DirectoryUtil.GetDownloadingDirectory(localAppRoot), localAppRoot);
+                    string filePath = belongTo.FilePath.Replace(downloadingDirectory, localAppRoot);
                     filePath = filesToRename.ContainsKey(filePath) ? filesToRename[filePath] : filePath;
                     signatureMap[filePath].BlockSignatureArray[blockOrderNumber] = new BlockSignature();
                 }
