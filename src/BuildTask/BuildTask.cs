@@ -89,7 +89,7 @@ namespace MewDownloader.BuildTask
                 SetStage(MewCommon.GengarEntity.DownloadStageEnum.Preprocess);
 
                 downloadPreprocessResult = DownloadPreprocessEntry.Do(buildId, localAppRoot, depotIds);
-                if (!downloadPreprocessResult.IsStorageEuough)
+                if (!downloadPreprocessResult.IsStorageEnough)
                 {
                     HandleBuildTaskFail(DownloadTaskFailTypeEnum.NotEnoughStorageSpace);
                     return;
@@ -98,7 +98,7 @@ namespace MewDownloader.BuildTask
                 // Order matters: InitContext replaces the pipelines' subjects, so subscriptions
                 // must follow it, and Preprocess may raise finish events that need those
                 // subscriptions.
-                IninPipelinesContext();
+                InitPipelinesContext();
 
                 SubscribePipelinesEvents();
 
@@ -116,7 +116,7 @@ namespace MewDownloader.BuildTask
             }
         }
 
-        void IninPipelinesContext()
+        void InitPipelinesContext()
         {
             downloadBlockPipeline.InitContext(localAppRoot, downloadPreprocessResult.FileToCreateList,
                 downloadPreprocessResult.FileToUpdateList, diskIO);

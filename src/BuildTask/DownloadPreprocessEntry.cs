@@ -44,7 +44,7 @@ namespace MewDownloader.BuildTask
             {
                 return new DownloadPreprocessResult()
                 {
-                    IsStorageEuough = false
+                    IsStorageEnough = false
                 };
             }
 
@@ -62,7 +62,7 @@ namespace MewDownloader.BuildTask
 
             return new DownloadPreprocessResult()
             {
-                IsStorageEuough = true,
+                IsStorageEnough = true,
                 FileToCreateList = differentiator.GetFilesToCreateList(),
                 FileToUpdateList = differentiator.GetFilesToUpdateList(),
                 FileToKeepList = differentiator.GetFilesToKeepList(),

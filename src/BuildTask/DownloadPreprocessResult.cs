@@ -5,7 +5,7 @@ namespace MewDownloader.BuildTask
 {
     internal class DownloadPreprocessResult
     {
-        public bool IsStorageEuough { get; set; }
+        public bool IsStorageEnough { get; set; }
 
         public List<FileToCreateData> FileToCreateList { get; set; }
 

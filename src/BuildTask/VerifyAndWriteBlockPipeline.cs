@@ -20,7 +20,7 @@ namespace MewDownloader.BuildTask {
     }
 
     public override void Preprocess() {
-      ProprocessFileToUpdateList();
+      PreprocessFileToUpdateList();
       if (readTaskQueue.Count == 0) {
         Console.WriteLine("[BuildTask.VerifyAndWriteBlockPipeline.Info] No old blocks to verify and write");
         NoBlocksToHandle();
@@ -28,7 +28,7 @@ namespace MewDownloader.BuildTask {
       }
     }
 
-    void ProprocessFileToUpdateList() {
+    void PreprocessFileToUpdateList() {
       if (fileToUpdateList == null) {
         return;
       }

@@ -64,7 +64,7 @@ namespace MewDownloader.ExecuterPool
                 }
 
                 // 当 number 很大的时候，不断地 Get 释放队列，而不要把任务执行队列阻塞。
-                if (IsEuough(number))
+                if (IsEnough(number))
                 {
                     ReallyGet(number);
                     break;
@@ -92,7 +92,7 @@ namespace MewDownloader.ExecuterPool
             }
         }
 
-        private bool IsEuough(int number)
+        private bool IsEnough(int number)
         {
             return number <= (capacity - currentUsage);
         }
