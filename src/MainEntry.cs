@@ -55,11 +55,11 @@ namespace MewDownloader
         {
             try
             {
-                string logFile = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "//";
+                string logDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "//";
                 string logName = "mew-downloader.log.txt";
                 string backupLogName = "mew-downloader.log.backup.txt";
-                string logPath = logFile + logName;
-                string backupLogPath = logFile + backupLogName;
+                string logPath = logDir + logName;
+                string backupLogPath = logDir + backupLogName;
                 // Keeps a single backup: the previous backup is replaced by the last log.
                 if(File.Exists(logPath))
                 {

@@ -12,8 +12,8 @@ namespace MewDownloader
         public static int GetCPUCoreCount()
         {
             int coreCount = 0;
-            using ManagementObjectSearcher Mo = new ManagementObjectSearcher("Select * from Win32_Processor");
-            using var items = Mo.Get();
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_Processor");
+            using var items = searcher.Get();
             foreach (ManagementBaseObject item in items)
             {
                 var currentCoreCount = item["NumberOfCores"];

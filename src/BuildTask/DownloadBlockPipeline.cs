@@ -116,16 +116,16 @@ namespace MewDownloader.BuildTask {
       if (fileToCreateList == null) {
         return;
       }
-      foreach (var fileToUpdate in fileToCreateList) {
-        string filePath = fileToUpdate.DownloadingDirAbsolutePath;
+      foreach (var fileToCreate in fileToCreateList) {
+        string filePath = fileToCreate.DownloadingDirAbsolutePath;
         // A zero-size file has no blocks to write, so it is created directly to make sure it
         // exists.
-        if (fileToUpdate.Size == 0) {
+        if (fileToCreate.Size == 0) {
           CreateEmptyFile(filePath);
         }
-        for (int i = 0; i < fileToUpdate.BlockDataArray.Length; ++i) {
+        for (int i = 0; i < fileToCreate.BlockDataArray.Length; ++i) {
           AddToWaitingDownloadBlockMap(MakeBlockTaskWithUrls(
-            fileToUpdate.BlockDataArray[i], i, filePath, fileToUpdate.Size));
+            fileToCreate.BlockDataArray[i], i, filePath, fileToCreate.Size));
         }
       }
       // Cleared so a second Preprocess does not queue the same new files again.
@@ -213,12 +213,12 @@ namespace MewDownloader.BuildTask {
     /// </summary>
     public double GetNetworkRate() {
       UpdateRecentDownloadedSizeItemQueue();
-      long totalSize = 0;
+      long recentDownloadedSize = 0;
       SizeItem[] sizeItems = recentDownloadedSizeItemQueue.ToArray();
       foreach (var item in sizeItems) {
-        totalSize += item.Size;
+        recentDownloadedSize += item.Size;
       }
-      return totalSize / 3000.0 * 1000;
+      return recentDownloadedSize / 3000.0 * 1000;
     }
 
     /// <summary>

@@ -39,15 +39,15 @@ namespace MewDownloader.BuildTask
             }
 
             //取出目标文件签名列表
-            Dictionary<string, FileSignature> targetAbsolutePathToSizeMap = CacheFilesStorage.LoadFileSignatureCacheFile(localAppRoot);
+            Dictionary<string, FileSignature> targetAbsolutePathToSignatureMap = CacheFilesStorage.LoadFileSignatureCacheFile(localAppRoot);
             // A missing signature cache counts as a failed check.
-            if (null == targetAbsolutePathToSizeMap)
+            if (null == targetAbsolutePathToSignatureMap)
             {
                 Console.WriteLine("[AfterDownload.FastCheck.Error] The FileSignatureCache of [{0}] is null", localAppRoot);
                 return false;
             }
 
-            foreach (KeyValuePair<string, FileSignature> pair in targetAbsolutePathToSizeMap)
+            foreach (KeyValuePair<string, FileSignature> pair in targetAbsolutePathToSignatureMap)
             {
                 // Cache keys join Dir in its Windows form, which FullName has in this system's.
                 string path = pair.Key.Replace('\\', Path.DirectorySeparatorChar);
