@@ -68,7 +68,7 @@ namespace MewDownloader.BuildTask {
           continue;
         }
         blockTaskList.Add(blockTask);
-        if (8 <= blockTaskList.Count) {
+        if (maxOnceReadBlockCount <= blockTaskList.Count) {
           readTaskQueue.Enqueue(new ReadTask(fileData.AppDirAbsolutePath, blockTaskList));
           blockTaskList = new List<BlockTask>();
         }

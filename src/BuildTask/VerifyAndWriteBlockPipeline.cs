@@ -64,7 +64,7 @@ namespace MewDownloader.BuildTask {
           continue;
         }
         blockTaskList.Add(blockTask);
-        if (8 <= blockTaskList.Count) {
+        if (maxOnceReadBlockCount <= blockTaskList.Count) {
           readTaskQueue.Enqueue(new ReadTask(fileToUpdate.AppDirAbsolutePath, blockTaskList));
           blockTaskList = new List<BlockTask>();
         }
