@@ -22,7 +22,7 @@ namespace MewDownloader
             localAppRoot = new DirectoryInfo(localAppRoot).FullName;
             // Gives a sibling folder with a trailing backslash, e.g. "D:\Games\App\" becomes
             // "D:\Games\App_downloading\".
-            return $"{localAppRoot.TrimEnd(new[] { '\\', ' ', Path.DirectorySeparatorChar })}{"_downloading\\"}";
+            return $"{localAppRoot.TrimEnd(new[] { '\\', ' ', Path.DirectorySeparatorChar })}_downloading\\";
         }
         #endregion
 

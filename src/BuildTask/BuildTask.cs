@@ -48,8 +48,7 @@ namespace MewDownloader.BuildTask
             instanceId = InstanceIdBuilder.NewInstanceId;
             buildId = inBuildId;
             depotIds = inDepotIds;
-            var inLocalAppRootInfo = new DirectoryInfo(inLocalAppRoot);
-            localAppRoot = inLocalAppRootInfo.FullName;
+            localAppRoot = new DirectoryInfo(inLocalAppRoot).FullName;
         }
 
         public MewCommon.GengarEntity.DownloadStatusEnum GetStatus()

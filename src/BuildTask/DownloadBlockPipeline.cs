@@ -231,7 +231,7 @@ namespace MewDownloader.BuildTask {
         if (!recentDownloadedSizeItemQueue.TryPeek(out item)) {
           return;
         }
-        if ((int)(DateTime.Now - item.Time).TotalMilliseconds < 3000) {
+        if ((DateTime.Now - item.Time).TotalMilliseconds < 3000) {
           return;
         }
         recentDownloadedSizeItemQueue.TryDequeue(out item);
