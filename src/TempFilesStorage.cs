@@ -38,7 +38,7 @@ namespace MewDownloader
         }
 
         #endregion
-        #region Load{{Resume}{File}}
+        #region Load resume files
 
         public static Dictionary<string, string[]> LoadFilesToCopy(string localAppRoot)
         {
@@ -67,7 +67,7 @@ namespace MewDownloader
         }
         #endregion
 
-        #region Save{{Resume}{File}}
+        #region Save resume files
 
         public static void SaveFilesToCopy(string localAppRoot, Dictionary<string, string[]> value)
         {
