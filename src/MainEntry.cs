@@ -29,7 +29,7 @@ namespace MewDownloader
 
                 SetHttpConnectionLimit();
                 InitApiHost(args);
-                new System.Threading.Thread(MultiDownloader.Instance.CheckNetworkRatePeriodly) { IsBackground = true }.Start();
+                new System.Threading.Thread(MultiDownloader.Instance.CheckNetworkRatePeriodically) { IsBackground = true }.Start();
                 // The command-line download starts before the pipe is set up.
                 CmdDownload(args);
 

@@ -104,7 +104,7 @@ namespace MewDownloader
         }
 
         // 每隔1秒获取一次每个build的下载速度
-        public void CheckNetworkRatePeriodly()
+        public void CheckNetworkRatePeriodically()
         {
             // This never returns, so the caller's thread is used up by it.
             while (true)
